@@ -99,8 +99,7 @@ public static class FileEnumerationProcess
             result.TotalFiles = allFiles.Count;
             
             HelperClass.Log("Processando arquivos", 
-                $"Iniciando análise de {allFiles.Count} arquivo(s) mapeado(s)...", 
-                consoleLog: true);
+                $"Iniciando análise de {allFiles.Count} arquivo(s) mapeado(s)...");
 
             // A full backup reuploads everything, so move and delete detection runs only for
             // incremental backups.
@@ -183,8 +182,7 @@ public static class FileEnumerationProcess
                                     movedPaths.Add(newFile);
 
                                     HelperClass.Log("Processando arquivos",
-                                        $"[MOVIDO/RENOMEADO] {oldPath} -> {newFile}. {mappedBlocks.Count} bloco(s) ({HelperClass.FormatBytes(fi.Length)}) reaproveitado(s) com ZERO upload.", 
-                                        consoleLog: true);
+                                        $"[MOVIDO/RENOMEADO] {oldPath} -> {newFile}. {mappedBlocks.Count} bloco(s) ({HelperClass.FormatBytes(fi.Length)}) reaproveitado(s) com ZERO upload.");
                                 }
                                 else
                                 {
@@ -193,8 +191,7 @@ public static class FileEnumerationProcess
                                     // still goes to the splitter below.
                                     backupState.UpdateFile(newFile, fi.Length, fi.LastWriteTime, resolvedId, new List<BackendUploader.BlockInfo>());
                                     HelperClass.Log("Processando arquivos",
-                                        $"[MOVIDO LEGADO] {oldPath} -> {newFile}. Identificado pelo NTFS FileId; indexando blocos para deduplicação.", 
-                                        consoleLog: true);
+                                        $"[MOVIDO LEGADO] {oldPath} -> {newFile}. Identificado pelo NTFS FileId; indexando blocos para deduplicação.");
                                 }
 
                                 // Used candidates are removed so no later new file can match the
@@ -209,7 +206,7 @@ public static class FileEnumerationProcess
                         {
                             // A failure here only skips move detection for this file. The file is
                             // still scanned as new below.
-                            HelperClass.Log("Processando arquivos", $"Aviso ao verificar arquivo movido {newFile}: {ex.Message}", consoleLog: true);
+                            HelperClass.Log("Processando arquivos", $"Aviso ao verificar arquivo movido {newFile}: {ex.Message}");
                         }
                     }
                 }
@@ -224,8 +221,7 @@ public static class FileEnumerationProcess
                 if (result.DeletedFiles.Count > 0)
                 {
                     HelperClass.Log("Processando arquivos",
-                        $"{result.DeletedFiles.Count} arquivo(s) detectado(s) como removido(s) do caminho anterior.", 
-                        consoleLog: true);
+                        $"{result.DeletedFiles.Count} arquivo(s) detectado(s) como removido(s) do caminho anterior.");
                 }
             }
 
@@ -264,7 +260,7 @@ public static class FileEnumerationProcess
                         // A file that fails is recorded in ErrorFiles and does not stop the scan
                         // of the other files.
                         channels.ErrorFiles.TryAdd(filePath, 0);
-                        HelperClass.Log("Processando arquivos", $"Erro {filePath}: {exError.Message}", consoleLog: true);
+                        HelperClass.Log("Processando arquivos", $"Erro {filePath}: {exError.Message}");
                     }
                 });
 
@@ -272,8 +268,7 @@ public static class FileEnumerationProcess
             result.FilesSkipped = filesSkipped;
 
             HelperClass.Log("Processando arquivos",
-                $"Varredura concluída: {allFiles.Count} total | {filesProcessed} a processar | {filesSkipped} inalterado(s) | {movedPaths.Count} movido(s) reaproveitado(s) | {result.DeletedFiles.Count} removido(s).",
-                consoleLog: true);
+                $"Varredura concluída: {allFiles.Count} total | {filesProcessed} a processar | {filesSkipped} inalterado(s) | {movedPaths.Count} movido(s) reaproveitado(s) | {result.DeletedFiles.Count} removido(s).");
 
             return result;
         }

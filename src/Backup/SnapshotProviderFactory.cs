@@ -20,7 +20,7 @@ public static class SnapshotProviderFactory
             }
             catch (Exception ex)
             {
-                HelperClass.Log("SnapshotFactory", $"Falha ao inicializar VSS no Windows: {ex.Message}. Recorrendo a leitura direta.", consoleLog: true);
+                HelperClass.Log("SnapshotFactory", $"Falha ao inicializar VSS no Windows: {ex.Message}. Recorrendo a leitura direta.");
                 return new DirectReadSnapshotProvider();
             }
         }

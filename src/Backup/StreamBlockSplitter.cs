@@ -63,8 +63,7 @@ public static class StreamBlockSplitter
             if (currentFileNum <= 25 || currentFileNum % 20 == 0 || fileData.Size > 50 * 1024 * 1024)
             {
                 HelperClass.Log("Processando arquivos", 
-                    $"[DIVISÃO EM BLOCOS #{currentFileNum}] {Path.GetFileName(fileData.FilePath)} ({HelperClass.FormatBytes(fileData.Size)})",
-                    consoleLog: true);
+                    $"[DIVISÃO EM BLOCOS #{currentFileNum}] {Path.GetFileName(fileData.FilePath)} ({HelperClass.FormatBytes(fileData.Size)})");
             }
 
             string readPath = snapshotProvider != null && snapshotProvider.IsActive 
@@ -126,7 +125,7 @@ public static class StreamBlockSplitter
         catch (Exception ex) when (ex is not OperationCanceledException and not InvalidOperationException and not SemMemoriaCustomException)
         {
             channels.ErrorFiles.TryAdd(fileData.FilePath, 0);
-            HelperClass.Log("StreamBlockSplitter", $"Erro ao ler arquivo {fileData.FilePath}: {ex.Message}", consoleLog: true);
+            HelperClass.Log("StreamBlockSplitter", $"Erro ao ler arquivo {fileData.FilePath}: {ex.Message}");
         }
     }
 }

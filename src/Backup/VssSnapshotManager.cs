@@ -50,11 +50,11 @@ public class VssSnapshotManager : ISnapshotProvider
 
         if (toDispose.Count == 0)
         {
-            HelperClass.Log("VSS Cleanup", "Nenhum snapshot VSS pendente de liberação.", consoleLog: true, fileLog: false);
+            HelperClass.Log("VSS Cleanup", "Nenhum snapshot VSS pendente de liberação.", writeFile: false);
             return;
         }
 
-        HelperClass.Log("VSS Cleanup", $"Iniciando liberação forçada de {toDispose.Count} snapshot(s) VSS ativo(s)...", consoleLog: true, fileLog: false);
+        HelperClass.Log("VSS Cleanup", $"Iniciando liberação forçada de {toDispose.Count} snapshot(s) VSS ativo(s)...", writeFile: false);
 
         foreach (var manager in toDispose)
         {
@@ -64,7 +64,7 @@ public class VssSnapshotManager : ISnapshotProvider
             }
             catch (Exception ex)
             {
-                HelperClass.Log("VSS Cleanup", $"Erro ao liberar snapshot VSS: {ex.Message}", consoleLog: true, fileLog: false);
+                HelperClass.Log("VSS Cleanup", $"Erro ao liberar snapshot VSS: {ex.Message}", writeFile: false);
             }
         }
     }
@@ -178,7 +178,7 @@ public class VssSnapshotManager : ISnapshotProvider
             }
             catch (Exception ex)
             {
-                HelperClass.Log("VSS Native Init", $"Erro ao inicializar DLLs nativas do VSS: {ex.Message}", consoleLog: true);
+                HelperClass.Log("VSS Native Init", $"Erro ao inicializar DLLs nativas do VSS: {ex.Message}");
             }
         }
     }
@@ -259,8 +259,7 @@ public class VssSnapshotManager : ISnapshotProvider
                 var props = _backupComponents.GetSnapshotProperties(kvp.Value);
                 _snapshots[kvp.Key] = (kvp.Value, props.SnapshotDeviceObject);
                 HelperClass.Log("VSS Snapshot", 
-                    $"Volume {kvp.Key} mapeado para {props.SnapshotDeviceObject}", 
-                    consoleLog: true);
+                    $"Volume {kvp.Key} mapeado para {props.SnapshotDeviceObject}");
             }
 
             IsActive = _snapshots.Count > 0;
@@ -276,8 +275,7 @@ public class VssSnapshotManager : ISnapshotProvider
         catch (Exception ex)
         {
             HelperClass.Log("VSS Snapshot",
-                $"Aviso: Não foi possível criar snapshot VSS ({ex.GetType().Name}: {ex.Message}). Detalhes: {ex}. Continuando com leitura direta.",
-                consoleLog: true);
+                $"Aviso: Não foi possível criar snapshot VSS ({ex.GetType().Name}: {ex.Message}). Detalhes: {ex}. Continuando com leitura direta.");
             Cleanup();
         }
     }
@@ -330,7 +328,7 @@ public class VssSnapshotManager : ISnapshotProvider
                     try
                     {
                         _backupComponents.DeleteSnapshotSet(_snapshotSetId, true);
-                        HelperClass.Log("VSS Snapshot", "Snapshot liberado com sucesso.", consoleLog: true);
+                        HelperClass.Log("VSS Snapshot", "Snapshot liberado com sucesso.");
                     }
                     catch { }
                 }

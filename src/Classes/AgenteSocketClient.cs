@@ -207,7 +207,7 @@ namespace BriveVo.Classes
 
         // ── Métodos de Envio ativo via Socket (Outbound) ────────────────────
 
-        public async Task ReportarProgressoAsync(int rotinaId, int progresso, string etapa, long bytesEnviados, long velocidadeBps)
+        public async Task ReportarProgressoAsync(int rotinaId, int progresso, string etapa, long bytesEnviados = 0, long velocidadeBps = 0)
         {
             // Progress and status reports are best effort: they are skipped when offline and send
             // errors are swallowed, so reporting never interrupts a backup.

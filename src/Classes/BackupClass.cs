@@ -9,9 +9,6 @@ using BriveVo.Classes.Logging;
 using static BriveVo.Backup.BackendUploader;
 using static BriveVo.Classes.Database.MySqlDetector;
 using static BriveVo.Classes.HelperClass;
-using static BriveVo.Classes.ReplicationSendClass;
-using static BriveVo.Classes.UpdateClass;
-using static BriveVo.Classes.ZipAndUnzipClass;
 
 namespace BriveVo.Classes
 {
@@ -218,7 +215,7 @@ namespace BriveVo.Classes
                     _ = Task.Run(async () =>
                     {
                         MapeamentoClass mapeamento = new();
-                        await mapeamento.MapearComputador(enviar: false);
+                        await mapeamento.MapearComputador(false, false);
                     });
                 }
 

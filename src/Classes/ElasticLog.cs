@@ -28,6 +28,14 @@ namespace BriveVo.Classes
         public int EmpresaId { get; set; } = 0;
         public int ClienteId { get; set; } = 0;
 
+        public ElasticLog(string metodo, int clienteId, int empresaId)
+        {
+            Metodo = metodo;
+            ClienteId = clienteId;
+            EmpresaId = empresaId;
+            MaquinaUUID = App.Maquina_UUID;
+        }
+
         /// <summary>
         /// Envia o log para a API.
         /// Usa PostAsync assíncrono sem bloquear a thread principal do sistema de arquivos de backup.

@@ -20,7 +20,7 @@ namespace BriveVo.Classes.Database
         /// </summary>
         public static List<DatabaseInstanceInfo> DetectLinuxMySqlInstances()
         {
-            HelperClass.Log(nameof(LinuxMySqlDetector), "Iniciando auto-descoberta de instâncias MySQL/MariaDB no Linux...", isConsole: true);
+            HelperClass.Log(nameof(LinuxMySqlDetector), "Iniciando auto-descoberta de instâncias MySQL/MariaDB no Linux...");
             
             var instances = new List<DatabaseInstanceInfo>();
             var discoveredDataDirs = new HashSet<string>(StringComparer.Ordinal);
@@ -66,7 +66,7 @@ namespace BriveVo.Classes.Database
             }
             catch (Exception ex)
             {
-                HelperClass.Log(nameof(LinuxMySqlDetector), $"Aviso ao inspecionar processos: {ex.Message}", isConsole: true);
+                HelperClass.Log(nameof(LinuxMySqlDetector), $"Aviso ao inspecionar processos: {ex.Message}");
             }
 
             // 2. Verificar Serviços Systemd no Linux
@@ -176,7 +176,7 @@ namespace BriveVo.Classes.Database
                 };
 
                 instances.Add(inst);
-                HelperClass.Log(nameof(LinuxMySqlDetector), $"Instância {engine} detectada com sucesso em '{normalizedDataDir}' ({databases.Count} bancos, {HelperClass.FormatBytes(totalSize)})", isConsole: true);
+                HelperClass.Log(nameof(LinuxMySqlDetector), $"Instância {engine} detectada com sucesso em '{normalizedDataDir}' ({databases.Count} bancos, {HelperClass.FormatBytes(totalSize)})");
             }
 
             return instances;
