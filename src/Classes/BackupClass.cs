@@ -503,6 +503,10 @@ namespace BriveVo.Classes
                             int prog = Volatile.Read(ref currentProgress);
                             await App.HttpClientInstance.GetAsync($"agente/{App.Maquina_UUID}/ping/{rotina.RotinaId}?progresso={prog}");
                             await AgenteSocketClient.Instance.ReportarProgressoAsync(rotina.RotinaId, prog, "Executando");
+                            if (App.IsServiceMode)
+                            {
+                                IPC.IpcServer.Instance.BroadcastEvent(IPC.IpcMessageType.EventProgressUpdated, new IPC.ProgressDto { RotinaId = rotina.RotinaId, RotinaNome = rotina.RotinaNome, Percentual = prog });
+                            }
                         }
                         catch { }
                         await Task.Delay(TimeSpan.FromSeconds(5));

@@ -14,6 +14,11 @@ namespace BriveVo.Classes
         private static readonly string ConfigFilePath = Path.Combine(ConfigDirectory, "environment.json");
 
         public static AppEnvironment CurrentEnvironment { get; private set; } = AppEnvironment.Producao;
+
+        /// <summary>
+        /// Endereço da API gravado em environment.json (ApiUrl); quando definido, prevalece sobre o do ambiente.
+        /// </summary>
+        private static string? ApiUrl;
         
         /// <summary>
         /// Retorna o endereço base da API em execução dependendo do ambiente selecionado.
@@ -22,6 +27,7 @@ namespace BriveVo.Classes
         {
             get
             {
+                if (!string.IsNullOrWhiteSpace(ApiUrl)) return ApiUrl;
                 return CurrentEnvironment switch
                 {
                     AppEnvironment.Homologacao => "https://homolog.api.backup-agent.example/",
@@ -87,6 +93,10 @@ namespace BriveVo.Classes
                             CurrentEnvironment = parsedEnv;
                         }
                     }
+                    if (config.RootElement.TryGetProperty("ApiUrl", out var apiUrlProp))
+                    {
+                        ApiUrl = apiUrlProp.GetString();
+                    }
                 }
             }
             catch
@@ -110,6 +120,7 @@ namespace BriveVo.Classes
                 }
 
                 CurrentEnvironment = newEnvironment;
+                ApiUrl = null;
                 var configObject = new
                 {
                     Environment = newEnvironment.ToString(),

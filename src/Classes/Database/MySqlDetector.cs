@@ -322,11 +322,11 @@ namespace BriveVo.Classes.Database
 
             var mysqlSysDir = Path.Combine(dataDir, "mysql");
             if (Directory.Exists(mysqlSysDir))
-                files.Add(mysqlSysDir.TrimEnd('\\') + "\\");
+                files.Add(mysqlSysDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
 
             var innodbRedoDir = Path.Combine(dataDir, "#innodb_redo");
             if (Directory.Exists(innodbRedoDir))
-                files.Add(innodbRedoDir.TrimEnd('\\') + "\\");
+                files.Add(innodbRedoDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
 
             return files;
         }

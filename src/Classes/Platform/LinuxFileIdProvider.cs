@@ -8,9 +8,10 @@ namespace BriveVo.Classes.Platform
     public class LinuxFileIdProvider : IFileIdProvider
     {
         /// <summary>
-        /// Only st_dev and st_ino are read from this record.
+        /// Only st_dev and st_ino are read from this record. Size leaves room for the whole native
+        /// struct stat (128 bytes on arm64, 144 on x86-64), which libc writes in full.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, Size = 256)]
         private struct StatStruct
         {
             public ulong st_dev;

@@ -78,6 +78,11 @@ namespace BriveVo.Classes.Service
                     });
                 }
 #pragma warning restore CA1416
+                // Under systemd (Type=notify) the host reports readiness and stopping; elsewhere it does nothing.
+                if (OperatingSystem.IsLinux())
+                {
+                    host.UseSystemd();
+                }
 
                 host.ConfigureServices((hostContext, services) =>
                     {
