@@ -223,6 +223,7 @@ app.MapPost("/stub/machines/{uuid}/revoke", async (string uuid) =>
 {
     var m = backend.Machine(uuid);
     m.Secret = null;
+    backend.KnownUuids.TryRemove(uuid, out _);
     if (m.HubConnection is { } conn)
         await hub.Clients.Client(conn).SendAsync("AcessoRevogado", new { motivo = "Máquina desconectada no portal." });
     return Results.Ok();
