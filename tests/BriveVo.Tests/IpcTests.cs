@@ -1,0 +1,112 @@
+using System.Collections.Concurrent;
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using BriveVo.Classes;
+using BriveVo.Classes.IPC;
+using Xunit;
+
+namespace BriveVo.Tests;
+
+/// <summary>A desktop client (IpcClient) against the agent in service mode, as ZaltaToWindowsService joins IpcServer.</summary>
+[Collection("agent")]
+public class IpcTests(StandIn standIn)
+{
+    [Fact]
+    public void Client_receives_status_log_toast_and_progress_events_and_triggers_a_backup()
+    {
+        string uuid = standIn.PairNewMachine();
+        string root = Directory.CreateTempSubdirectory("brivevo-ipc-").FullName;
+        File.WriteAllText(Path.Combine(root, "a.txt"), "conteúdo");
+        standIn.AddRoutine(uuid, 30, [root], due: false);
+
+        var statuses = new ConcurrentQueue<StatusDto>();
+        var logs = new ConcurrentQueue<LogEntryDto>();
+        var toasts = new ConcurrentQueue<ToastNotificationDto>();
+        var progress = new ConcurrentQueue<ProgressDto>();
+        var client = IpcClient.Instance;
+        client.OnStatusReceived += statuses.Enqueue;
+        client.OnLogReceived += logs.Enqueue;
+        client.OnNotificationReceived += toasts.Enqueue;
+        client.OnProgressReceived += progress.Enqueue;
+        try
+        {
+            using (standIn.StartService())
+            {
+                StandIn.WaitUntil(() => Config.IsUpdateGateOpen, 30);
+                client.Start();
+                StandIn.WaitUntil(() => client.IsConnected && statuses.Any(s => s.MachineUUID == uuid), 30);
+
+                HelperClass.Log("TesteIpc", "mensagem para a bandeja", showsnackBar: true);
+                StandIn.WaitUntil(() => logs.Any(l => l.Metodo == "TesteIpc"), 10);
+                StandIn.WaitUntil(() => toasts.Any(t => t.Titulo == "TesteIpc" && t.Mensagem == "mensagem para a bandeja"), 10);
+
+                client.TriggerBackupAsync(30).Wait();
+                StandIn.WaitUntil(() => standIn.Machine(uuid).GetProperty("backupsDone").GetArrayLength() == 1, 30);
+                Assert.Contains(progress, p => p.RotinaId == 30 && p.RotinaNome == "Rotina 30");
+            }
+        }
+        finally
+        {
+            client.OnStatusReceived -= statuses.Enqueue;
+            client.OnLogReceived -= logs.Enqueue;
+            client.OnNotificationReceived -= toasts.Enqueue;
+            client.OnProgressReceived -= progress.Enqueue;
+            client.Stop();
+        }
+    }
+
+    /// <summary>Sends one request packet on its own connection and returns the reply to it.</summary>
+    private static async Task<IpcPacket> Request(IpcPacket request)
+    {
+        using var pipe = new NamedPipeClientStream(".", IpcConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        await pipe.ConnectAsync(cts.Token);
+        using var reader = new StreamReader(pipe, Encoding.UTF8);
+        using var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+        await writer.WriteLineAsync(JsonSerializer.Serialize(request));
+        while (true)
+        {
+            var packet = JsonSerializer.Deserialize<IpcPacket>((await reader.ReadLineAsync(cts.Token))!)!;
+            if (packet.RequestId == request.RequestId) return packet;
+        }
+    }
+
+    [Fact]
+    public void Remap_set_environment_and_recent_logs_requests_are_answered()
+    {
+        standIn.PairNewMachine();
+        try
+        {
+            using (standIn.StartService())
+            {
+                StandIn.WaitUntil(() => Config.IsUpdateGateOpen, 30);
+
+                var remap = Request(new IpcPacket { Type = IpcMessageType.TriggerRemap }).Result;
+                Assert.Equal(IpcMessageType.ResponseSuccess, remap.Type);
+
+                var setEnv = Request(IpcPacket.Create(IpcMessageType.SetEnvironment, new SetEnvironmentDto { Environment = AppEnvironment.Homologacao })).Result;
+                Assert.Equal(IpcMessageType.ResponseSuccess, setEnv.Type);
+                using (var saved = JsonDocument.Parse(File.ReadAllText(StandIn.EnvironmentFile)))
+                {
+                    Assert.Equal("Homologacao", saved.RootElement.GetProperty("Environment").GetString());
+                    Assert.Equal("https://homolog.api.backup-agent.example/", saved.RootElement.GetProperty("ApiUrl").GetString());
+                }
+                Assert.Equal(AppEnvironment.Homologacao, EnvironmentConfig.CurrentEnvironment);
+
+                HelperClass.Log("TesteLogsRecentes", "linha recente");
+                StandIn.WaitUntil(() =>
+                {
+                    var logs = Request(new IpcPacket { Type = IpcMessageType.GetRecentLogs }).Result.GetData<string[]>();
+                    return logs.Any(l => l.Contains("Ordem de remapeamento recebida via IPC"))
+                        && logs.Any(l => l.EndsWith("[TesteLogsRecentes] linha recente"));
+                }, 10);
+            }
+        }
+        finally
+        {
+            EnvironmentConfig.Save(AppEnvironment.Producao);
+            standIn.PointAgentHere();
+        }
+    }
+}
