@@ -37,9 +37,13 @@ public class IpcTests(StandIn standIn)
                 client.Start();
                 StandIn.WaitUntil(() => client.IsConnected && statuses.Any(s => s.MachineUUID == uuid), 30);
 
-                HelperClass.Log("TesteIpc", "mensagem para a bandeja", showsnackBar: true);
-                StandIn.WaitUntil(() => logs.Any(l => l.Metodo == "TesteIpc"), 10);
-                StandIn.WaitUntil(() => toasts.Any(t => t.Titulo == "TesteIpc" && t.Mensagem == "mensagem para a bandeja"), 10);
+                // Logged again until seen: an event sent while the client reconnects is not replayed.
+                StandIn.WaitUntil(() =>
+                {
+                    HelperClass.Log("TesteIpc", "mensagem para a bandeja", showsnackBar: true);
+                    Thread.Sleep(300);
+                    return logs.Any(l => l.Metodo == "TesteIpc") && toasts.Any(t => t.Titulo == "TesteIpc" && t.Mensagem == "mensagem para a bandeja");
+                }, 20);
 
                 client.TriggerBackupAsync(30).Wait();
                 StandIn.WaitUntil(() => standIn.Machine(uuid).GetProperty("backupsDone").GetArrayLength() == 1, 30);
