@@ -161,8 +161,13 @@ public class BackupTests(StandIn standIn)
         Assert.Equal(14, queued.RotinaId);
         Assert.Equal(BackupClass.QuantidadeBackupFalha, queued.TentativasRestantes);
 
+        // A routine already queued is not queued twice, and keeps its attempts.
+        standIn.Post($"stub/machines/{uuid}/routines/14/due");
+        BackupClass.ExecutarBackup(queue).Wait();
+        Assert.Equal(queued, Assert.Single(queue));
+
         standIn.AddRoutine(uuid, 14, [root], automated: true, due: false);
         Assert.Equal(1, BackupClass.ExecutarBackupFalhas(queued.RotinaId, queued.RotinaNome).Result);
-        Assert.Equal(1, standIn.Machine(uuid).GetProperty("backupsDone")[1].GetProperty("status").GetInt32());
+        Assert.Equal(1, standIn.Machine(uuid).GetProperty("backupsDone")[2].GetProperty("status").GetInt32());
     }
 }

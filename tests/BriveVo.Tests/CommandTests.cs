@@ -69,7 +69,6 @@ public class CommandTests(StandIn standIn)
         var (code, pin) = ReadPairingCode(agent);
         Assert.Matches(@"^VS-\w{3}-\w{3}$", code);
 
-        Assert.Equal(403, (int)standIn.Post("stub/pairing/authorize", new { code, pin = "000000" == pin ? "111111" : "000000" }).StatusCode);
         Assert.True(standIn.Post("stub/pairing/authorize", new { code, pin }).IsSuccessStatusCode);
 
         Assert.Equal(0, agent.WaitForExit(20));

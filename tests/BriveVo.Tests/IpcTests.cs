@@ -13,7 +13,7 @@ namespace BriveVo.Tests;
 public class IpcTests(StandIn standIn)
 {
     [Fact]
-    public void Client_receives_status_log_toast_and_progress_events_and_triggers_a_backup()
+    public void Client_receives_status_log_toast_progress_and_revocation_events_and_triggers_a_backup()
     {
         string uuid = standIn.PairNewMachine();
         string root = Directory.CreateTempSubdirectory("brivevo-ipc-").FullName;
@@ -24,11 +24,13 @@ public class IpcTests(StandIn standIn)
         var logs = new ConcurrentQueue<LogEntryDto>();
         var toasts = new ConcurrentQueue<ToastNotificationDto>();
         var progress = new ConcurrentQueue<ProgressDto>();
+        var revoked = new ConcurrentQueue<string>();
         var client = IpcClient.Instance;
         client.OnStatusReceived += statuses.Enqueue;
         client.OnLogReceived += logs.Enqueue;
         client.OnNotificationReceived += toasts.Enqueue;
         client.OnProgressReceived += progress.Enqueue;
+        client.OnAccessRevoked += revoked.Enqueue;
         try
         {
             using (standIn.StartService())
@@ -48,6 +50,9 @@ public class IpcTests(StandIn standIn)
                 client.TriggerBackupAsync(30).Wait();
                 StandIn.WaitUntil(() => standIn.Machine(uuid).GetProperty("backupsDone").GetArrayLength() == 1, 30);
                 Assert.Contains(progress, p => p.RotinaId == 30 && p.RotinaNome == "Rotina 30");
+
+                MachineIdentityStore.Clear("revogada no teste");
+                StandIn.WaitUntil(() => revoked.Contains("revogada no teste"), 10);
             }
         }
         finally
@@ -56,6 +61,7 @@ public class IpcTests(StandIn standIn)
             client.OnLogReceived -= logs.Enqueue;
             client.OnNotificationReceived -= toasts.Enqueue;
             client.OnProgressReceived -= progress.Enqueue;
+            client.OnAccessRevoked -= revoked.Enqueue;
             client.Stop();
         }
     }
