@@ -188,9 +188,12 @@ public sealed class AgentProcess : IDisposable
     /// <summary>Sends a Unix signal (SIGINT 2, SIGTERM 15) and waits for the exit code.</summary>
     public int Signal(int signal, int seconds = 30)
     {
-        Process.Start("kill", $"-{signal} {Process.Id}")!.WaitForExit();
+        Assert.Equal(0, kill(Process.Id, signal));
         return WaitForExit(seconds);
     }
+
+    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+    private static extern int kill(int pid, int sig);
 
     public int WaitForExit(int seconds = 30)
     {
