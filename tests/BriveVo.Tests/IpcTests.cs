@@ -39,13 +39,8 @@ public class IpcTests(StandIn standIn)
                 client.Start();
                 StandIn.WaitUntil(() => client.IsConnected && statuses.Any(s => s.MachineUUID == uuid), 30);
 
-                // Logged again until seen: an event sent while the client reconnects is not replayed.
-                StandIn.WaitUntil(() =>
-                {
-                    HelperClass.Log("TesteIpc", "mensagem para a bandeja", showsnackBar: true);
-                    Thread.Sleep(300);
-                    return logs.Any(l => l.Metodo == "TesteIpc") && toasts.Any(t => t.Titulo == "TesteIpc" && t.Mensagem == "mensagem para a bandeja");
-                }, 20);
+                HelperClass.Log("TesteIpc", "mensagem para a bandeja", showsnackBar: true);
+                StandIn.WaitUntil(() => logs.Any(l => l.Metodo == "TesteIpc") && toasts.Any(t => t.Titulo == "TesteIpc" && t.Mensagem == "mensagem para a bandeja"), 20);
 
                 client.TriggerBackupAsync(30).Wait();
                 StandIn.WaitUntil(() => standIn.Machine(uuid).GetProperty("backupsDone").GetArrayLength() == 1, 30);
@@ -74,11 +69,50 @@ public class IpcTests(StandIn standIn)
         await pipe.ConnectAsync(cts.Token);
         using var reader = new StreamReader(pipe, Encoding.UTF8);
         using var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+        return await Send(request, reader, writer, cts.Token);
+    }
+
+    /// <summary>Writes a request and reads lines, each of which must be whole JSON, until its reply.</summary>
+    private static async Task<IpcPacket> Send(IpcPacket request, StreamReader reader, StreamWriter writer, CancellationToken token)
+    {
         await writer.WriteLineAsync(JsonSerializer.Serialize(request));
         while (true)
         {
-            var packet = JsonSerializer.Deserialize<IpcPacket>((await reader.ReadLineAsync(cts.Token))!)!;
+            var packet = JsonSerializer.Deserialize<IpcPacket>((await reader.ReadLineAsync(token))!)!;
             if (packet.RequestId == request.RequestId) return packet;
+        }
+    }
+
+    [Fact]
+    public void Every_request_gets_its_whole_reply_while_the_agent_logs_from_another_thread()
+    {
+        standIn.PairNewMachine();
+        using (standIn.StartService())
+        {
+            StandIn.WaitUntil(() => Config.IsUpdateGateOpen, 30);
+            using var pipe = new NamedPipeClientStream(".", IpcConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            pipe.ConnectAsync(cts.Token).Wait();
+            using var reader = new StreamReader(pipe, Encoding.UTF8);
+            using var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+            // Each log line is broadcast to this client as EventLogAppended, between the replies.
+            var logging = Task.Run(() =>
+            {
+                while (!cts.IsCancellationRequested) HelperClass.Log("TesteConcorrencia", "linha enquanto o cliente pede", writeFile: false);
+            });
+            try
+            {
+                for (int i = 0; i < 150; i++)
+                {
+                    var reply = Send(new IpcPacket { Type = IpcMessageType.GetRecentLogs }, reader, writer, cts.Token).Result;
+                    Assert.Equal(IpcMessageType.ResponseSuccess, reply.Type);
+                }
+            }
+            finally
+            {
+                cts.Cancel();
+                logging.Wait();
+            }
         }
     }
 

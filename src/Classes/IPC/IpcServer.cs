@@ -123,7 +123,7 @@ namespace BriveVo.Classes.IPC
                     {
                         var status = OnGetStatusRequested();
                         var initialPacket = IpcPacket.Create(IpcMessageType.EventStatusChanged, status);
-                        await writer.WriteLineAsync(JsonSerializer.Serialize(initialPacket));
+                        lock (writer) writer.WriteLine(JsonSerializer.Serialize(initialPacket));
                     }
                     catch { }
                 }
@@ -161,7 +161,7 @@ namespace BriveVo.Classes.IPC
                         var status = OnGetStatusRequested?.Invoke() ?? new StatusDto();
                         var respStatus = IpcPacket.Create(IpcMessageType.ResponseSuccess, status);
                         respStatus.RequestId = packet.RequestId;
-                        await writer.WriteLineAsync(JsonSerializer.Serialize(respStatus));
+                        lock (writer) writer.WriteLine(JsonSerializer.Serialize(respStatus));
                         break;
 
                     case IpcMessageType.TriggerRemap:
@@ -171,7 +171,7 @@ namespace BriveVo.Classes.IPC
                         }
                         var respRemap = IpcPacket.Create(IpcMessageType.ResponseSuccess, "Remapeamento disparado");
                         respRemap.RequestId = packet.RequestId;
-                        await writer.WriteLineAsync(JsonSerializer.Serialize(respRemap));
+                        lock (writer) writer.WriteLine(JsonSerializer.Serialize(respRemap));
                         break;
 
                     case IpcMessageType.TriggerBackup:
@@ -182,7 +182,7 @@ namespace BriveVo.Classes.IPC
                         }
                         var respBackup = IpcPacket.Create(IpcMessageType.ResponseSuccess, "Backup disparado");
                         respBackup.RequestId = packet.RequestId;
-                        await writer.WriteLineAsync(JsonSerializer.Serialize(respBackup));
+                        lock (writer) writer.WriteLine(JsonSerializer.Serialize(respBackup));
                         break;
 
                     case IpcMessageType.SetEnvironment:
@@ -193,14 +193,14 @@ namespace BriveVo.Classes.IPC
                         }
                         var respEnv = IpcPacket.Create(IpcMessageType.ResponseSuccess, "Ambiente atualizado");
                         respEnv.RequestId = packet.RequestId;
-                        await writer.WriteLineAsync(JsonSerializer.Serialize(respEnv));
+                        lock (writer) writer.WriteLine(JsonSerializer.Serialize(respEnv));
                         break;
 
                     case IpcMessageType.GetRecentLogs:
                         var logs = OnGetRecentLogsRequested?.Invoke() ?? Array.Empty<string>();
                         var respLogs = IpcPacket.Create(IpcMessageType.ResponseSuccess, logs);
                         respLogs.RequestId = packet.RequestId;
-                        await writer.WriteLineAsync(JsonSerializer.Serialize(respLogs));
+                        lock (writer) writer.WriteLine(JsonSerializer.Serialize(respLogs));
                         break;
                 }
             }
@@ -210,7 +210,7 @@ namespace BriveVo.Classes.IPC
                 errPacket.RequestId = packet.RequestId;
                 try
                 {
-                    await writer.WriteLineAsync(JsonSerializer.Serialize(errPacket));
+                    lock (writer) writer.WriteLine(JsonSerializer.Serialize(errPacket));
                 }
                 catch { }
             }
