@@ -15,16 +15,15 @@ public class AgentTests(StandIn standIn)
         standIn.Post("stub/enrollment-keys", new { key = "vsf_tok_latervault01" });
         using (standIn.StartService())
         {
-            StandIn.WaitUntil(() => AgentStateManager.CurrentStatus.Item2 == "Aguardando pareamento", 30);
-            Assert.Contains("Aguardando pareamento", StandIn.RunMain("--status").Output);
+            // Asked until it shows: --status takes the first line the pipe sends, which may be a log event.
+            StandIn.WaitUntil(() => StandIn.RunMain("--status").Output.Contains("Aguardando pareamento"), 30);
 
             using (var enroll = StandIn.StartAgent("--enroll vsf_tok_latervault01"))
                 Assert.Equal(0, enroll.WaitForExit());
 
-            StandIn.WaitUntil(() => !string.IsNullOrEmpty(App.Machine_Secret) && !MachineIdentityStore.IsRevokedOrUnpaired, 30);
-            var status = StandIn.RunMain("--status");
-            Assert.Contains("Agente rodando", status.Output);
-            Assert.Contains("Ativo (Cofre Local)", status.Output);
+            string status = "";
+            StandIn.WaitUntil(() => (status = StandIn.RunMain("--status").Output).Contains("Agente rodando"), 30);
+            Assert.Contains("Ativo (Cofre Local)", status);
         }
     }
 

@@ -158,10 +158,10 @@ public class CommandTests(StandIn standIn)
         string uuid = standIn.PairNewMachine();
         using (standIn.StartService())
         {
-            StandIn.WaitUntil(() => Config.IsUpdateGateOpen, 30);
-            var status = StandIn.RunMain("--status");
+            // Asked until it shows: --status takes the first line the pipe sends, which may be a log event.
+            var status = (Code: 1, Output: "");
+            StandIn.WaitUntil(() => (status = StandIn.RunMain("--status")).Output.Contains($"Machine UUID: {uuid}"), 30);
             Assert.Equal(0, status.Code);
-            Assert.Contains($"Machine UUID: {uuid}", status.Output);
         }
 
         var none = StandIn.RunMain("--status");

@@ -147,6 +147,8 @@ public sealed class StandIn : IDisposable
     public RunningService StartService(bool serviceMode = true)
     {
         App.IsServiceMode = serviceMode;
+        // Closed here so that waiting for it waits for this service's own update check, which comes after its IPC server starts.
+        Config.IsUpdateGateOpen = false;
         return new RunningService();
     }
 
