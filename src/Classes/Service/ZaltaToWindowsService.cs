@@ -67,8 +67,8 @@ namespace BriveVo.Classes.Service
                 var host = Host.CreateDefaultBuilder();
 
 #pragma warning disable CA1416 // Validate platform compatibility
-                // The service control manager integration is added only on Windows. Elsewhere the
-                // same host runs as a plain generic host.
+                // The service control manager integration is added only on Windows; on Linux the
+                // same host gets the systemd integration below.
                 if (OperatingSystem.IsWindows())
                 {
                     // Ativa integração nativa do Microsoft Generic Host com o SCM (Service Control Manager) do Windows
