@@ -219,7 +219,8 @@ namespace BriveVo.Backup
                     backupState.KnownBlockHashes.TryAdd(block.BlockHash, 0); 
                     break;
                 }
-                catch (OperationCanceledException) { return; }
+                // Only the run's own cancellation ends the tries; an HTTP time-out is a failed try.
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
                 catch (Exception ex)
                 {
                     if (t == BackupClass.TentativaUploadBloco)

@@ -375,7 +375,8 @@ namespace BriveVo.Classes
         /// </summary>
         public static async Task<int?> ExecutarBackupFalhas(int rotinaId, string nome, CancellationToken stoppingToken = default)
         {
-            if (stoppingToken.IsCancellationRequested || !Config.IsUpdateGateOpen)
+            // A cycle already running (IPC or hub order) keeps the retry out, as in ExecutarBackup.
+            if (stoppingToken.IsCancellationRequested || !Config.IsUpdateGateOpen || IsBackupRunning)
             {
                 return null;
             }
@@ -484,6 +485,7 @@ namespace BriveVo.Classes
             CancellationToken stoppingToken = default)
         {
             int currentProgress = 5;
+            bool rotinaTerminada = false;
             try
             {
                 HelperClass.Log("Começando backup", $"Rotina '{rotina.RotinaNome}' iniciada.");
@@ -491,10 +493,10 @@ namespace BriveVo.Classes
 
                 _ = Task.Run(async () =>
                 {
-                    // Progress is pinged every 5 seconds for as long as the global status is
-                    // Backup. Failures are ignored, and the loop ends by itself once the status
-                    // changes.
-                    while (AgentStateManager.CurrentStatus == StatusTypes.Backup)
+                    // Progress is pinged every 5 seconds while this routine runs and the global
+                    // status is Backup. Failures are ignored, and the loop ends by itself once the
+                    // routine returns or the status changes.
+                    while (!Volatile.Read(ref rotinaTerminada) && AgentStateManager.CurrentStatus == StatusTypes.Backup)
                     {
                         try
                         {
@@ -714,6 +716,10 @@ namespace BriveVo.Classes
             {
                 AgentStateManager.CurrentStatus = StatusTypes.Erro;
                 return Retorna(rotina, StatusEnum.Erro, rotinaLog, $"Backup rotina {rotina.RotinaNome} falha. {ex.Message}", "Erro: " + (ex.InnerException?.Message ?? ex.Message));
+            }
+            finally
+            {
+                Volatile.Write(ref rotinaTerminada, true);
             }
         }
 

@@ -45,6 +45,22 @@ public class BackupTests(StandIn standIn)
 
     private static List<(int RotinaId, string RotinaNome, int TentativasRestantes, DateTime Proxima)> Queue() => [];
 
+    /// <summary>The agent's client to the stand-in, with a step (a stall, a wait) before each request.</summary>
+    private sealed class HookedHandler(Func<HttpRequestMessage, CancellationToken, Task> hook) : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            await hook(request, token);
+            return await base.SendAsync(request, token);
+        }
+    }
+
+    private static void UseHookedClient(TimeSpan timeout, Func<HttpRequestMessage, CancellationToken, Task> hook)
+    {
+        App.HttpClientInstance = new HttpClient(new HookedHandler(hook)) { BaseAddress = new Uri(Auth.BaseUrl), Timeout = timeout };
+        MachineIdentityStore.ApplyHeadersToHttpClient(App.HttpClientInstance);
+    }
+
     [Fact]
     public void Service_backs_up_a_due_routine_by_itself()
     {
@@ -113,6 +129,28 @@ public class BackupTests(StandIn standIn)
     }
 
     [Fact]
+    public void Block_upload_that_times_out_is_tried_again_and_stays_in_the_manifest()
+    {
+        string uuid = standIn.PairNewMachine();
+        string root = Directory.CreateTempSubdirectory("brivevo-timeout-").FullName;
+        string file = Path.Combine(root, "a.bin");
+        File.WriteAllBytes(file, RandomBytes(1000));
+        standIn.AddRoutine(uuid, 15, [root]);
+        int stalled = 0;
+        UseHookedClient(TimeSpan.FromSeconds(2), async (request, token) =>
+        {
+            if (request.Method == HttpMethod.Put && request.RequestUri!.AbsolutePath.Contains("/blocks/") && Interlocked.Exchange(ref stalled, 1) == 0)
+                await Task.Delay(TimeSpan.FromSeconds(10), token);
+        });
+
+        BackupClass.ExecutarBackup(Queue()).Wait();
+
+        var machine = standIn.Machine(uuid);
+        Assert.Equal(1, machine.GetProperty("backupsDone")[0].GetProperty("status").GetInt32());
+        Assert.Equal(File.ReadAllBytes(file), standIn.Restore(uuid, LastManifest(machine, 15).GetProperty("Files").GetProperty(file), machine.GetProperty("encriptionKey").GetString()!));
+    }
+
+    [Fact]
     public void Routine_inside_a_mariadb_data_folder_adds_the_instance_control_files()
     {
         Assert.True(Directory.Exists("/var/lib/mysql/mysql"), "needs mariadb-server (apt-get install mariadb-server)");
@@ -169,5 +207,32 @@ public class BackupTests(StandIn standIn)
         standIn.AddRoutine(uuid, 14, [root], automated: true, due: false);
         Assert.Equal(1, BackupClass.ExecutarBackupFalhas(queued.RotinaId, queued.RotinaNome).Result);
         Assert.Equal(1, standIn.Machine(uuid).GetProperty("backupsDone")[2].GetProperty("status").GetInt32());
+    }
+
+    [Fact]
+    public void Retry_does_not_run_while_another_backup_cycle_is_running()
+    {
+        string uuid = standIn.PairNewMachine();
+        standIn.AddRoutine(uuid, 16, [MakeTree()], automated: true);
+        var reached = new TaskCompletionSource();
+        var release = new TaskCompletionSource();
+        int held = 0;
+        UseHookedClient(TimeSpan.FromSeconds(60), async (request, _) =>
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("/16/paths") && Interlocked.Exchange(ref held, 1) == 0)
+            {
+                reached.SetResult();
+                await release.Task;
+            }
+        });
+
+        var cycle = BackupClass.ExecutarBackup(Queue());
+        Assert.True(reached.Task.Wait(TimeSpan.FromSeconds(30)));
+        var retry = BackupClass.ExecutarBackupFalhas(16, "Rotina 16");
+        release.SetResult();
+        cycle.Wait();
+
+        Assert.Null(retry.Result);
+        Assert.Equal(1, standIn.Machine(uuid).GetProperty("backupsDone").GetArrayLength());
     }
 }
