@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
 using BriveVo.Classes.Logging;
@@ -41,6 +42,7 @@ namespace BriveVo.Classes
             // machine still authenticates.
             this._token = string.IsNullOrWhiteSpace(token) ? App.Machine_Secret : token;
 
+            Func<Exception, Task> reconectar = null;
             try
             {
                 // Credentials go both in the query string and in headers; the values are escaped
@@ -171,11 +173,13 @@ namespace BriveVo.Classes
 
                 // Closed fires once automatic reconnect has given up, or after a connection that
                 // was never reconnecting drops; this loop retries every 5 seconds until it starts,
-                // the client is stopped, or the machine is revoked.
-                _hubConnection.Closed += async (error) =>
+                // the client is stopped, or the machine is revoked. A failed first connect runs
+                // it too (catch below).
+                _hubConnection.Closed += reconectar = async (error) =>
                 {
                     // Reconexão manual de segurança em background se a conexão cair de forma brusca
-                    while (_isStarted && !MachineIdentityStore.IsRevokedOrUnpaired)
+                    // (ends too once a later StartAsync has connected a new connection)
+                    while (_isStarted && !MachineIdentityStore.IsRevokedOrUnpaired && !IsConnected)
                     {
                         await Task.Delay(5000);
                         try
@@ -199,9 +203,9 @@ namespace BriveVo.Classes
             }
             catch (Exception ex)
             {
-                // A failed first connect is only logged; because _isStarted stays true, a later
-                // StartAsync call returns at once and does not retry.
+                // A failed first connect is retried by the same loop as a dropped connection.
                 HelperClass.Log("SignalR", "Conexão ao Hub em tempo real em espera (" + ex.Message + "). Operando via polling de contingência.");
+                if (reconectar != null) _ = reconectar(ex);
             }
         }
 
@@ -221,13 +225,13 @@ namespace BriveVo.Classes
             catch (Exception) { }
         }
 
-        public async Task ReportarStatusAsync(string status, string detalhe = null)
+        public async Task ReportarStatusAsync(string status, string detalhe = null, CancellationToken cancellationToken = default)
         {
             try
             {
                 if (IsConnected && _hubConnection != null && !string.IsNullOrEmpty(_uuid))
                 {
-                    await _hubConnection.SendAsync("ReportarStatus", _uuid, status, detalhe);
+                    await _hubConnection.SendAsync("ReportarStatus", _uuid, status, detalhe, cancellationToken);
                 }
             }
             catch (Exception) { }
@@ -328,7 +332,7 @@ namespace BriveVo.Classes
             return pasta;
         }
 
-        public async Task StopAsync()
+        public async Task StopAsync(CancellationToken cancellationToken = default)
         {
             // Cleared before stopping so the Closed handler raised by StopAsync does not start
             // reconnecting.
@@ -337,7 +341,7 @@ namespace BriveVo.Classes
             {
                 try
                 {
-                    await _hubConnection.StopAsync();
+                    await _hubConnection.StopAsync(cancellationToken);
                     await _hubConnection.DisposeAsync();
                 }
                 catch { }

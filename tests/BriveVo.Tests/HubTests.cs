@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using BriveVo.Classes;
 using Xunit;
@@ -24,6 +26,43 @@ public class HubTests(StandIn standIn)
     {
         string path = Path.Combine(HelperClass.LogDirectory, $"zaltato_{DateTime.Now:yyyyMMdd}.log");
         return File.Exists(path) ? File.ReadAllText(path) : "";
+    }
+
+    [Fact]
+    public void Hub_that_cannot_be_reached_at_start_is_tried_again_until_it_connects()
+    {
+        string uuid = standIn.PairNewMachine();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        AgenteSocketClient.Instance.StartAsync($"http://127.0.0.1:{port}/", App.Maquina_UUID, App.Machine_Secret).Wait();
+        Assert.False(AgenteSocketClient.Instance.IsConnected);
+
+        // The backend becomes reachable at that address: a plain relay to the stand-in.
+        listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        var backend = new Uri(standIn.Url);
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var agent = await listener.AcceptTcpClientAsync();
+                var server = new TcpClient();
+                await server.ConnectAsync(backend.Host, backend.Port);
+                _ = agent.GetStream().CopyToAsync(server.GetStream());
+                _ = server.GetStream().CopyToAsync(agent.GetStream());
+            }
+        });
+        try
+        {
+            StandIn.WaitUntil(() => standIn.Machine(uuid).GetProperty("hubConnected").GetBoolean(), 30);
+        }
+        finally
+        {
+            AgenteSocketClient.Instance.StopAsync().Wait();
+            listener.Stop();
+        }
     }
 
     [Fact]

@@ -174,8 +174,8 @@ namespace BriveVo.Classes.Service
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                     // Offline is reported before the socket is stopped, because it can no longer
                     // be sent afterwards.
-                    await AgenteSocketClient.Instance.ReportarStatusAsync("Offline", "Serviço parado pelo sistema").ConfigureAwait(false);
-                    await AgenteSocketClient.Instance.StopAsync().ConfigureAwait(false);
+                    await AgenteSocketClient.Instance.ReportarStatusAsync("Offline", "Serviço parado pelo sistema", cts.Token).ConfigureAwait(false);
+                    await AgenteSocketClient.Instance.StopAsync(cts.Token).ConfigureAwait(false);
                 }
                 catch { }
 
