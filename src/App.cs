@@ -266,7 +266,10 @@ namespace BriveVo {
                             // The server's uuid is used when it is non-null; otherwise the local
                             // UUID is kept. A missing "uuid" or "machineSecret" property throws
                             // instead of falling back.
-                            MachineIdentityStore.Save(pollRoot.GetProperty("uuid").GetString() ?? App.Maquina_UUID, secret);
+                            if (!MachineIdentityStore.Save(pollRoot.GetProperty("uuid").GetString() ?? App.Maquina_UUID, secret)) {
+                                System.Console.Error.WriteLine("\n[ZaltaTo] Não foi possível salvar o cofre de identidade local.");
+                                return 1;
+                            }
                             System.Console.WriteLine("\n[ZaltaTo] Máquina pareada e autenticada com sucesso!");
                             return 0;
                         } else if (status.Equals("Expired", StringComparison.OrdinalIgnoreCase) || status.Equals("Blocked", StringComparison.OrdinalIgnoreCase) || status.Equals("EXPIRADO", StringComparison.OrdinalIgnoreCase) || status.Equals("BLOQUEADO", StringComparison.OrdinalIgnoreCase)) {

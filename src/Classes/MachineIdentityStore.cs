@@ -389,9 +389,11 @@ namespace BriveVo.Classes
                                 if (!string.IsNullOrWhiteSpace(returnedSecret))
                                 {
                                     // Persiste imediatamente de forma protegida
-                                    Save(App.Maquina_UUID!, returnedSecret);
-                                    HelperClass.Log("SilentBootstrap", $"Migração silenciosa Zero-Breakage concluída com sucesso para a máquina '{App.Maquina_UUID}'. Cofre DPAPI ativado.", null, null, true, true);
-                                    return true;
+                                    if (Save(App.Maquina_UUID!, returnedSecret))
+                                    {
+                                        HelperClass.Log("SilentBootstrap", $"Migração silenciosa Zero-Breakage concluída com sucesso para a máquina '{App.Maquina_UUID}'. Cofre DPAPI ativado.", null, null, true, true);
+                                        return true;
+                                    }
                                 }
                             }
                         }
@@ -403,8 +405,8 @@ namespace BriveVo.Classes
                 HelperClass.Log("SilentBootstrap", $"Aviso durante tentativa de migração silenciosa de identidade: {ex.Message}");
             }
 
-            // Reached on a non-success response, a missing or blank secret, or an exception. It is
-            // true only if a secret was already in memory from elsewhere.
+            // Reached on a non-success response, a missing or blank secret, a failed vault write
+            // or an exception. It is true only if a secret was already in memory from elsewhere.
             return !string.IsNullOrWhiteSpace(App.Machine_Secret);
         }
 
@@ -487,9 +489,10 @@ namespace BriveVo.Classes
                             return (false, "O servidor não retornou a credencial criptográfica da máquina.");
                         }
 
-                        // The Save result is not checked, so success is reported even if the vault
-                        // write failed.
-                        Save(returnedUuid ?? App.Maquina_UUID!, secret);
+                        if (!Save(returnedUuid ?? App.Maquina_UUID!, secret))
+                        {
+                            return (false, "Não foi possível salvar o cofre de identidade local.");
+                        }
                         HelperClass.Log("Enroll", $"Máquina '{Environment.MachineName}' ({App.Maquina_UUID}) provisionada com sucesso via Enrollment Key.", null, null, true, true);
                         return (true, "Máquina provisionada e autenticada com sucesso!");
                     }

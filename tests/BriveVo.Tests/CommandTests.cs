@@ -52,6 +52,20 @@ public class CommandTests(StandIn standIn)
         Assert.Equal(1, refused.Code);
         Assert.Contains("ERRO: Chave de instalação inválida", refused.Output);
         Assert.False(File.Exists(MachineIdentityStore.VaultFilePath));
+
+        // An accepted key whose vault cannot be written (a folder stands at its path) is no pairing.
+        standIn.Post("stub/enrollment-keys", new { key = "vsf_tok_unwritablevault01" });
+        Directory.CreateDirectory(MachineIdentityStore.VaultFilePath);
+        try
+        {
+            var unsaved = StandIn.RunMain("--enroll", "vsf_tok_unwritablevault01");
+            Assert.Equal(1, unsaved.Code);
+            Assert.Contains("ERRO: Não foi possível salvar o cofre", unsaved.Output);
+        }
+        finally
+        {
+            Directory.Delete(MachineIdentityStore.VaultFilePath);
+        }
     }
 
     private static (string Code, string Pin) ReadPairingCode(AgentProcess agent)
