@@ -187,6 +187,7 @@ public class CommandTests(StandIn standIn)
     public void Logs_builds_the_html_report_from_the_log_file_with_secrets_masked()
     {
         HelperClass.Log("TesteRelatorio", "Conexão com password=Segredo123 e chave vsf_tok_abcdef1234567890");
+        HelperClass.Log("TesteRelatorio", "Authorization: Bearer eyJhbGciOiJIUzI1NiJ9.corpo.assinatura e {\"password\":\"SegredoJson456\"}");
 
         var result = StandIn.RunMain("--logs");
         Assert.Equal(0, result.Code);
@@ -196,5 +197,7 @@ public class CommandTests(StandIn standIn)
         Assert.Contains("***[MASCARADO]***", html);
         Assert.DoesNotContain("Segredo123", html);
         Assert.DoesNotContain("abcdef1234567890", html);
+        Assert.DoesNotContain("eyJhbGciOiJIUzI1NiJ9", html);
+        Assert.DoesNotContain("SegredoJson456", html);
     }
 }

@@ -9,7 +9,11 @@ namespace BriveVo.Classes.Logging
     public static class LogSanitizer
     {
         // Expressões regulares compiladas para alta performance
-        private static readonly Regex PasswordRegex = new Regex(@"(?i)(password|senha|pwd|secret|token|apikey|api_key|access_key|accesskey|authorization)\s*[:=]\s*(['""]?)(?<val>[^\s'"";,]+)\2", RegexOptions.Compiled);
+        /// <summary>
+        /// The key may be a quoted JSON key, and a "Bearer" scheme before the value is taken with
+        /// it, so the token after it is masked too.
+        /// </summary>
+        private static readonly Regex PasswordRegex = new Regex(@"(?i)(password|senha|pwd|secret|token|apikey|api_key|access_key|accesskey|authorization)['""]?\s*[:=]\s*(['""]?)(?:bearer\s+)?(?<val>[^\s'"";,]+)\2", RegexOptions.Compiled);
         /// <summary>
         /// Tokens shorter than 15 characters after "Bearer" are left as they are.
         /// </summary>
