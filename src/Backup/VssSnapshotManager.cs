@@ -198,7 +198,11 @@ public class VssSnapshotManager : ISnapshotProvider
 
             if (File.Exists(targetPath) && new FileInfo(targetPath).Length == stream.Length)
             {
-                return;
+                // A file already there is kept only when its bytes are the embedded ones.
+                using var embedded = new MemoryStream();
+                stream.CopyTo(embedded);
+                if (File.ReadAllBytes(targetPath).AsSpan().SequenceEqual(embedded.ToArray())) return;
+                stream.Position = 0;
             }
 
             using var fs = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None);

@@ -247,7 +247,8 @@ namespace BriveVo.Classes
                         var psi = new System.Diagnostics.ProcessStartInfo
                         {
                             FileName = "taskkill.exe",
-                            Arguments = $"/F /T /IM BriveVo.exe /IM ZaltaTo_Service.exe",
+                            // The PID filter keeps the calling process out, as in the steps above.
+                            Arguments = $"/F /T /FI \"PID ne {selfId}\" /IM BriveVo.exe /IM ZaltaTo_Service.exe",
                             CreateNoWindow = true,
                             UseShellExecute = false
                         };
