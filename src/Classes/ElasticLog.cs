@@ -56,6 +56,7 @@ namespace BriveVo.Classes
 
                 var conteudo = JsonSerializer.Serialize(new
                 {
+                    Timestamp,
                     Status,
                     Metodo,
                     Mensagem,

@@ -214,8 +214,8 @@ namespace BriveVo.Classes
 
         public static async Task<T?> GetFilesToBackup<T>(string rotinaUrl, bool decrypt = true)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, rotinaUrl);
-            var response = await App.HttpClientInstance.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+            using var request = new HttpRequestMessage(HttpMethod.Get, rotinaUrl);
+            using var response = await App.HttpClientInstance.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
             var contentStream = await response.Content.ReadAsStreamAsync();
 
@@ -238,12 +238,12 @@ namespace BriveVo.Classes
         {
             try
             {
-                var request = new HttpRequestMessage(HttpMethod.Put, rotinaUrl)
+                using var request = new HttpRequestMessage(HttpMethod.Put, rotinaUrl)
                 {
                     Content = new StringContent(json, Encoding.UTF8, "application/json")
                 };
                 
-                HttpResponseMessage response = await App.HttpClientInstance.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+                using HttpResponseMessage response = await App.HttpClientInstance.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
                 response.EnsureSuccessStatusCode();
                 return true;
             }
