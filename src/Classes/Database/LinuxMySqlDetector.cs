@@ -58,10 +58,15 @@ namespace BriveVo.Classes.Database
                                 if (datadirMatch.Success) dataDir = datadirMatch.Groups[1].Value;
                             }
 
-                            processCandidates.Add(("Process", p.ProcessName, "Running", configPath, p.MainModule?.FileName, dataDir));
+                            // A process of another user may deny its main module; the candidate
+                            // stays, without the binary path.
+                            string? binaryPath = null;
+                            try { binaryPath = p.MainModule?.FileName; } catch { }
+                            processCandidates.Add(("Process", p.ProcessName, "Running", configPath, binaryPath, dataDir));
                         }
                     }
                     catch { }
+                    finally { p.Dispose(); }
                 }
             }
             catch (Exception ex)

@@ -72,13 +72,14 @@ namespace BriveVo.Classes.Database
                                 string? configPath = null;
                                 if (!string.IsNullOrEmpty(imagePath))
                                 {
-                                    // Captures the config path after --defaults-file= with or
-                                    // without quotes. A path that holds spaces but has no quotes
-                                    // is cut at the first quote or line break only, not at spaces.
-                                    var match = Regex.Match(imagePath, @"--defaults-file=[""']?([^""'\r\n]+)[""']?", RegexOptions.IgnoreCase);
+                                    // Captures the config path after --defaults-file= up to the
+                                    // closing quote of the value or of the whole argument, or,
+                                    // without quotes, up to the next space, where the following
+                                    // argument (the service name) starts.
+                                    var match = Regex.Match(imagePath, @"([""']?)--defaults-file=([""']?)(.+?)\2\1(?:\s|$)", RegexOptions.IgnoreCase);
                                     if (match.Success)
                                     {
-                                        configPath = match.Groups[1].Value.Trim();
+                                        configPath = match.Groups[3].Value.Trim();
                                     }
                                 }
 
@@ -216,9 +217,7 @@ namespace BriveVo.Classes.Database
                     };
 
                     instances.Add(instance);
-                    // totalSize / (1024*1024) is integer division, so the MB figure is whole, e.g.
-                    // 1,572,864 bytes logs as 1.0.
-                    HelperClass.Log("MySqlDetector", $"[Descoberta] Instância '{instance.InstanceName}' detectada em '{normalizedDataDir}' ({databases.Count} bancos encontrados, total {totalSize / (1024 * 1024):N1} MB).");
+                    HelperClass.Log("MySqlDetector", $"[Descoberta] Instância '{instance.InstanceName}' detectada em '{normalizedDataDir}' ({databases.Count} bancos encontrados, total {totalSize / (1024.0 * 1024):N1} MB).");
                 }
                 catch (Exception ex)
                 {
