@@ -113,6 +113,8 @@ namespace BriveVo.Classes.Logging
                         // the file open for writing.
                         using var fs = new FileStream(logFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         using var sr = new StreamReader(fs, Encoding.UTF8);
+                        // Each attempt reads the file from the top, so lines of a failed one go.
+                        rawLines.Clear();
                         string? line;
                         // Blank lines are dropped here, so they never become continuation lines of
                         // an entry.
@@ -120,9 +122,6 @@ namespace BriveVo.Classes.Logging
                         {
                             if (!string.IsNullOrWhiteSpace(line))
                             {
-                                // If an IOException happens partway through, lines from the failed
-                                // attempt stay in rawLines and the retry appends the file again
-                                // from the top.
                                 rawLines.Add(line);
                             }
                         }
@@ -148,9 +147,10 @@ namespace BriveVo.Classes.Logging
             {
                 try
                 {
-                    // FileMode.Create truncates any existing page. FileShare.ReadWrite lets a
-                    // browser or another reader keep the file open during the write.
-                    using var fs = new FileStream(htmlFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+                    // FileMode.Create truncates any existing page. FileShare.None keeps a second
+                    // writer (a timer rebuild or another process) out: it gets the IOException
+                    // below and tries again.
+                    using var fs = new FileStream(htmlFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
                     // UTF8Encoding(true) writes a BOM, so the page opened from disk is read as
                     // UTF-8 even before the meta charset tag is seen.
                     using var sw = new StreamWriter(fs, new UTF8Encoding(true));
@@ -928,6 +928,7 @@ function initModulesDropdown() {
   });
 
   const sortedMods = Object.keys(modCounts).sort();
+  sel.length = 1; // only 'Todos os Módulos' stays from an earlier file
   sortedMods.forEach(m => {
     const opt = document.createElement('option');
     opt.value = m;
