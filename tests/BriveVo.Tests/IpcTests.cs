@@ -107,6 +107,9 @@ public class IpcTests(StandIn standIn)
                     var reply = Send(new IpcPacket { Type = IpcMessageType.GetRecentLogs }, reader, writer, cts.Token).Result;
                     Assert.Equal(IpcMessageType.ResponseSuccess, reply.Type);
                 }
+                // --status's one-shot query, whose connection gets the log events too, still reads a status.
+                for (int i = 0; i < 30; i++)
+                    Assert.Equal(App.Maquina_UUID, IpcClient.QueryStatusOnceAsync(3000).Result?.MachineUUID);
             }
             finally
             {

@@ -230,15 +230,15 @@ namespace BriveVo.Classes.IPC
                         var packetReq = new IpcPacket { Type = IpcMessageType.GetStatus };
                         await writer.WriteLineAsync(JsonSerializer.Serialize(packetReq).AsMemory(), cts.Token);
 
-                        // Takes the first line read as the reply, regardless of its type or
-                        // RequestId.
-                        string jsonLine = await reader.ReadLineAsync(cts.Token);
-                        if (!string.IsNullOrWhiteSpace(jsonLine))
+                        // Takes the first status line read as the reply (the status sent on connect
+                        // or the answer); log or progress events broadcast meanwhile are skipped.
+                        string jsonLine;
+                        while ((jsonLine = await reader.ReadLineAsync(cts.Token)) != null)
                         {
                             // Deserialised without the case-insensitive options used by the main
                             // client, so property names must match exactly.
-                            var packetResp = JsonSerializer.Deserialize<IpcPacket>(jsonLine);
-                            if (packetResp != null)
+                            var packetResp = string.IsNullOrWhiteSpace(jsonLine) ? null : JsonSerializer.Deserialize<IpcPacket>(jsonLine);
+                            if (packetResp?.Type is IpcMessageType.EventStatusChanged or IpcMessageType.ResponseSuccess)
                             {
                                 return packetResp.GetData<StatusDto>();
                             }

@@ -49,9 +49,10 @@ namespace BriveVo.Classes.IPC
         {
             while (!token.IsCancellationRequested)
             {
+                NamedPipeServerStream? pipeServer = null;
                 try
                 {
-                    var pipeServer = CreateSecuredPipeServer();
+                    pipeServer = CreateSecuredPipeServer();
 
                     await pipeServer.WaitForConnectionAsync(token);
 
@@ -60,10 +61,13 @@ namespace BriveVo.Classes.IPC
                 }
                 catch (OperationCanceledException)
                 {
+                    // The pipe that was waiting for a client is released with the server.
+                    pipeServer?.Dispose();
                     break;
                 }
                 catch (Exception ex)
                 {
+                    pipeServer?.Dispose();
                     HelperClass.Log(nameof(IpcServer), $"Erro no loop do servidor de pipe: {ex.Message}", null, null, true, false);
                     await Task.Delay(1000, token);
                 }
@@ -76,7 +80,7 @@ namespace BriveVo.Classes.IPC
             {
                 var pipeSecurity = new PipeSecurity();
 
-                var worldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                var networkSid = new SecurityIdentifier(WellKnownSidType.NetworkSid, null);
                 var authUsersSid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
                 var adminSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                 var systemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
@@ -84,7 +88,8 @@ namespace BriveVo.Classes.IPC
                 pipeSecurity.AddAccessRule(new PipeAccessRule(systemSid, PipeAccessRights.FullControl, AccessControlType.Allow));
                 pipeSecurity.AddAccessRule(new PipeAccessRule(adminSid, PipeAccessRights.FullControl, AccessControlType.Allow));
                 pipeSecurity.AddAccessRule(new PipeAccessRule(authUsersSid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
-                pipeSecurity.AddAccessRule(new PipeAccessRule(worldSid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                // Local signed-in users (desktop clients) only: no anonymous callers, and none from the network.
+                pipeSecurity.AddAccessRule(new PipeAccessRule(networkSid, PipeAccessRights.FullControl, AccessControlType.Deny));
 
                 return NamedPipeServerStreamAcl.Create(
                     "BriveVo_IPC_Pipe",
