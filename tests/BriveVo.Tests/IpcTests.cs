@@ -90,25 +90,28 @@ public class IpcTests(StandIn standIn)
         using (standIn.StartService())
         {
             StandIn.WaitUntil(() => Config.IsUpdateGateOpen, 30);
-            using var pipe = new NamedPipeClientStream(".", IpcConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            pipe.ConnectAsync(cts.Token).Wait();
-            using var reader = new StreamReader(pipe, Encoding.UTF8);
-            using var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-            // Each log line is broadcast to this client as EventLogAppended, between the replies.
+            // Each log line is broadcast to every client as EventLogAppended, between the replies.
             var logging = Task.Run(() =>
             {
                 while (!cts.IsCancellationRequested) HelperClass.Log("TesteConcorrencia", "linha enquanto o cliente pede", writeFile: false);
             });
             try
             {
-                for (int i = 0; i < 150; i++)
+                // Closed before the logging thread is awaited, since a client that no longer reads holds up the broadcast.
+                using (var pipe = new NamedPipeClientStream(".", IpcConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
                 {
-                    var reply = Send(new IpcPacket { Type = IpcMessageType.GetRecentLogs }, reader, writer, cts.Token).Result;
-                    Assert.Equal(IpcMessageType.ResponseSuccess, reply.Type);
+                    pipe.ConnectAsync(cts.Token).Wait();
+                    using var reader = new StreamReader(pipe, Encoding.UTF8);
+                    using var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+                    for (int i = 0; i < 150; i++)
+                    {
+                        var reply = Send(new IpcPacket { Type = IpcMessageType.GetRecentLogs }, reader, writer, cts.Token).Result;
+                        Assert.Equal(IpcMessageType.ResponseSuccess, reply.Type);
+                    }
                 }
                 // --status's one-shot query, whose connection gets the log events too, still reads a status.
-                for (int i = 0; i < 30; i++)
+                for (int i = 0; i < 100; i++)
                     Assert.Equal(App.Maquina_UUID, IpcClient.QueryStatusOnceAsync(3000).Result?.MachineUUID);
             }
             finally
