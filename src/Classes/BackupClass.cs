@@ -541,7 +541,7 @@ namespace BriveVo.Classes
                     CancellationToken token = cts.Token;
 
                     long thisBackupSize = 0;
-                    var channels = new Channels(5, 100);
+                    var channels = new Channels(Channels.DefaultChannelCapacity, 100);
 
                     Stopwatch stopwatch = Stopwatch.StartNew();
                     Dictionary<string, List<BlockInfo>> fileBlocks = [];

@@ -59,7 +59,7 @@ namespace BriveVo.Classes.IPC
                     // reconnects do not leak handles.
                     CloseCurrentConnection();
                     
-                    var newPipeClient = new NamedPipeClientStream(".", "BriveVo_IPC_Pipe", PipeDirection.InOut, PipeOptions.Asynchronous);
+                    var newPipeClient = new NamedPipeClientStream(".", IpcConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                     // A 2 s connect timeout ends in TimeoutException, which leads to the retry
                     // delay below.
                     await newPipeClient.ConnectAsync(2000, token);
@@ -220,7 +220,7 @@ namespace BriveVo.Classes.IPC
             try
             {
                 // Opens a separate short-lived connection, independent of the singleton's pipe.
-                using (var client = new NamedPipeClientStream(".", "BriveVo_IPC_Pipe", PipeDirection.InOut, PipeOptions.Asynchronous))
+                using (var client = new NamedPipeClientStream(".", IpcConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
                 using (var cts = new CancellationTokenSource(timeoutMs))
                 {
                     await client.ConnectAsync(cts.Token);

@@ -92,7 +92,7 @@ namespace BriveVo.Classes.IPC
                 pipeSecurity.AddAccessRule(new PipeAccessRule(networkSid, PipeAccessRights.FullControl, AccessControlType.Deny));
 
                 return NamedPipeServerStreamAcl.Create(
-                    "BriveVo_IPC_Pipe",
+                    IpcConstants.PipeName,
                     PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte,
@@ -104,7 +104,7 @@ namespace BriveVo.Classes.IPC
             else
             {
                 return new NamedPipeServerStream(
-                    "BriveVo_IPC_Pipe",
+                    IpcConstants.PipeName,
                     PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte,
