@@ -152,7 +152,7 @@ namespace BriveVo {
             else if (args.Length > 0 && (args[0].Equals("--enroll", StringComparison.OrdinalIgnoreCase) || args[0].Equals("/enroll", StringComparison.OrdinalIgnoreCase) || args[0].Equals("-e", StringComparison.OrdinalIgnoreCase))) {
                 // The key is required. The name is optional and is passed as null when omitted.
                 string key = args.Length > 1 ? args[1] : null;
-                string title = args.Length > 2 ? args[2] : null;
+                string machineName = args.Length > 2 ? args[2] : null;
                 
                 if (string.IsNullOrWhiteSpace(key)) {
                     System.Console.Error.WriteLine("[ZaltaTo] Uso: brivevo --enroll <vsf_tok_...> [nome_opcional]");
@@ -160,7 +160,7 @@ namespace BriveVo {
                 }
                 
                 System.Console.WriteLine($"[ZaltaTo] Provisionando máquina '{Environment.MachineName}' com chave de instalação...");
-                var res = await MachineIdentityStore.EnrollWithKeyAsync(key, title);
+                var res = await MachineIdentityStore.EnrollWithKeyAsync(key, machineName);
                 if (res.Success) {
                     System.Console.WriteLine($"[ZaltaTo] SUCESSO: {res.Message}");
                     // This prints whatever App.Maquina_UUID holds after the enrol call returns.
@@ -204,16 +204,16 @@ namespace BriveVo {
                 Config.SetaUUID();
                 await Config.ConfiguraAPI();
 
-                var hardworker = HardwareFingerprintProvider.GetFactors();
+                var factors = HardwareFingerprintProvider.GetFactors();
                 string payload = JsonSerializer.Serialize(new {
                     uuid = App.Maquina_UUID,
                     nomeMaquina = Environment.MachineName,
-                    sistemaOperacional = hardworker.OperatingSystemName,
+                    sistemaOperacional = factors.OperatingSystemName,
                     versaoAgente = Config.GetCurrentVersion(),
-                    biosUuid = hardworker.BiosUuid,
-                    boardOrCpuId = hardworker.BoardOrCpuId,
-                    osMachineId = hardworker.OsMachineId,
-                    systemDiskId = hardworker.SystemDiskId
+                    biosUuid = factors.BiosUuid,
+                    boardOrCpuId = factors.BoardOrCpuId,
+                    osMachineId = factors.OsMachineId,
+                    systemDiskId = factors.SystemDiskId
                 });
 
                 using var content = new StringContent(payload, Encoding.UTF8, "application/json");

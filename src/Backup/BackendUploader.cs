@@ -73,10 +73,10 @@ namespace BriveVo.Backup
 
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
 
-            var po = new ParallelOptions { CancellationToken = cts.Token, MaxDegreeOfParallelism = Classes.Config.MaxParallelism };
+            var parallelOptions = new ParallelOptions { CancellationToken = cts.Token, MaxDegreeOfParallelism = Classes.Config.MaxParallelism };
             try
             {
-                await Parallel.ForEachAsync(channels.ProcessedBlocks.Reader.ReadAllAsync(cts.Token), po, async (block, ct) =>
+                await Parallel.ForEachAsync(channels.ProcessedBlocks.Reader.ReadAllAsync(cts.Token), parallelOptions, async (block, ct) =>
                 {
                     try
                     {
@@ -91,11 +91,11 @@ namespace BriveVo.Backup
                             return;
                         }
 
-                        var blockFilePath = await GetOrFetchBlockUrl(block.BlockHash, getUploadUrlsFunc, ct);
+                        var blockUrl = await GetOrFetchBlockUrl(block.BlockHash, getUploadUrlsFunc, ct);
 
                         // An empty URL means the backend already holds the block. It is treated as
                         // cloud dedup and remembered for the rest of this run.
-                        if (string.IsNullOrWhiteSpace(blockFilePath))
+                        if (string.IsNullOrWhiteSpace(blockUrl))
                         {
                             backupState.KnownBlockHashes.TryAdd(block.BlockHash, 0);
                             Interlocked.Increment(ref _metrics.DedupBlocks);
@@ -105,7 +105,7 @@ namespace BriveVo.Backup
                             return;
                         }
 
-                        await UploadBlock(block, blockFilePath, backupState, ct);
+                        await UploadBlock(block, blockUrl, backupState, ct);
                         Interlocked.Increment(ref _metrics.UploadedBlocks);
                         Interlocked.Add(ref _metrics.UploadedBytes, block.Size);
                         LogUpload(block);
@@ -172,8 +172,8 @@ namespace BriveVo.Backup
         private static async Task<string?> GetOrFetchBlockUrl(string hash, Func<List<string>, Task<UploadUrls>> getUploadUrlsFunc, CancellationToken ct)
         {
             // Tentativa sem trava (caminho rápido: bloco já processado)
-            if (_cachedUrls.TryGetValue(hash, out var bUrl))
-                return bUrl;
+            if (_cachedUrls.TryGetValue(hash, out var blockUrl))
+                return blockUrl;
 
             // Lookups are serialized so the same hash is never requested twice at once. Each
             // request asks for one hash only.
@@ -181,8 +181,8 @@ namespace BriveVo.Backup
             try
             {
                 // Checa se outra thread pegou enquanto esperava a fila de trava
-                if (_cachedUrls.TryGetValue(hash, out bUrl))
-                    return bUrl;
+                if (_cachedUrls.TryGetValue(hash, out blockUrl))
+                    return blockUrl;
 
                 // Busca um lote OTIMIZADO: passamos apenas o hash atual para acelerar a resposta da API
                 // Outras threads irão recuperar as demais urls quando obtiverem o lock
@@ -196,8 +196,8 @@ namespace BriveVo.Backup
                     _cachedUrls[kvp.Key] = kvp.Value;
                 }
 
-                if(_cachedUrls.TryGetValue(hash, out bUrl))
-                    return bUrl;
+                if(_cachedUrls.TryGetValue(hash, out blockUrl))
+                    return blockUrl;
 
                 // Null if the backend gave no URL for this hash. The caller treats that as already
                 // stored.
@@ -209,13 +209,13 @@ namespace BriveVo.Backup
             }
         }
 
-        private static async Task UploadBlock(ProcessedBlock block, string blockFilePath, BackupState backupState, CancellationToken token)
+        private static async Task UploadBlock(ProcessedBlock block, string blockUrl, BackupState backupState, CancellationToken token)
         {
             for (int t = 1; t <= BackupClass.TentativaUploadBloco; t++)
             {
                 try
                 {
-                    await HelperClass.PutFilesBackup(blockFilePath, block.EncryptedData, token);
+                    await HelperClass.PutFilesBackup(blockUrl, block.EncryptedData, token);
                     backupState.KnownBlockHashes.TryAdd(block.BlockHash, 0); 
                     break;
                 }

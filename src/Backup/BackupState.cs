@@ -53,11 +53,11 @@ namespace BriveVo.Backup
                     // The known hashes are rebuilt from the loaded file blocks, and the local
                     // cache below adds to that set.
                     KnownBlockHashes.Clear();
-                    foreach (var kvp in Files.Values)
+                    foreach (var fileState in Files.Values)
                     {
-                        if (kvp.Blocks != null)
+                        if (fileState.Blocks != null)
                         {
-                            foreach (var block in kvp.Blocks)
+                            foreach (var block in fileState.Blocks)
                             {
                                 if (!string.IsNullOrWhiteSpace(block.Hash))
                                     KnownBlockHashes.TryAdd(block.Hash, 0);

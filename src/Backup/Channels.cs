@@ -37,13 +37,13 @@ namespace BriveVo.Backup
             };
             FileBlocks = Channel.CreateBounded<BlockData>(blockOptions);
 
-            var wbcOptions = new BoundedChannelOptions(blockCapacity)
+            var processedOptions = new BoundedChannelOptions(blockCapacity)
             {
                 FullMode = BoundedChannelFullMode.Wait,
                 SingleWriter = false,
                 SingleReader = false
             };
-            ProcessedBlocks = Channel.CreateBounded<ProcessedBlock>(wbcOptions);
+            ProcessedBlocks = Channel.CreateBounded<ProcessedBlock>(processedOptions);
         }
 
         public static readonly int DefaultChannelCapacity = 5;

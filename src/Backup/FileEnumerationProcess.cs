@@ -85,11 +85,11 @@ public static class FileEnumerationProcess
                 {
                     if (string.IsNullOrWhiteSpace(path)) return Array.Empty<string>();
 
-                    var ePath = EnsureExtendedPathIfNeeded(path);
-                    if (Directory.Exists(ePath))
-                        return Directory.EnumerateFiles(ePath, "*", enumOptions).Select(StripExtendedPrefix);
+                    var extendedPath = EnsureExtendedPathIfNeeded(path);
+                    if (Directory.Exists(extendedPath))
+                        return Directory.EnumerateFiles(extendedPath, "*", enumOptions).Select(StripExtendedPrefix);
 
-                    if (File.Exists(ePath))
+                    if (File.Exists(extendedPath))
                         return new[] { StripExtendedPrefix(path) };
 
                     return Array.Empty<string>();
@@ -234,7 +234,7 @@ public static class FileEnumerationProcess
                     CancellationToken = token,
                     MaxDegreeOfParallelism = Config.MaxParallelism
                 },
-                async (filePath, e) =>
+                async (filePath, ct) =>
                 {
                     try
                     {
@@ -247,7 +247,7 @@ public static class FileEnumerationProcess
                                     FilePath = filePath,
                                     Size = fileInfo.Length,
                                     LastModified = fileInfo.LastWriteTime
-                                }, e);
+                                }, ct);
                             Interlocked.Increment(ref filesProcessed);
                         }
                         else

@@ -380,14 +380,14 @@ namespace BriveVo.Classes
 
             try
             {
-                var runAsInvoker = Path.Combine(Root, ExeName);
+                var agentExePath = Path.Combine(Root, ExeName);
                 // Cria a tarefa agendada para iniciar no logon com HIGHEST privileges.
                 // Isso evita a problematica do negar UAC (highestAvailable), pois a tarefa roda com os privilegios admin
                 // bypassando validações de Prompt interativo.
                 var psi = new ProcessStartInfo
                 {
                     FileName = "schtasks.exe",
-                    Arguments = $"/create /F /RL HIGHEST /SC ONLOGON /TN \"Lanbevan\\Agente_ZaltaTo\" /TR \"\\\"{runAsInvoker}\\\" --tray\"",
+                    Arguments = $"/create /F /RL HIGHEST /SC ONLOGON /TN \"Lanbevan\\Agente_ZaltaTo\" /TR \"\\\"{agentExePath}\\\" --tray\"",
                     Verb = "runas",
                     UseShellExecute = true,
                     WindowStyle = ProcessWindowStyle.Hidden
@@ -428,18 +428,18 @@ namespace BriveVo.Classes
                 response.EnsureSuccessStatusCode();
 
                 var content = await response.Content.ReadAsStringAsync();
-                var objeto = JsonSerializer.Deserialize<Versao>(content, HelperClass.case_insensitive);
+                var versaoNuvem = JsonSerializer.Deserialize<Versao>(content, HelperClass.case_insensitive);
 
-                HelperClass.Log("Update", $"Versão local: '{versaoAtual}' | Versão nuvem: '{objeto!.Numero}' | Atualização necessária: {objeto.Update}", null, null, true, true);
+                HelperClass.Log("Update", $"Versão local: '{versaoAtual}' | Versão nuvem: '{versaoNuvem!.Numero}' | Atualização necessária: {versaoNuvem.Update}", null, null, true, true);
 
-                if (objeto.Update)
+                if (versaoNuvem.Update)
                 {
                     // IMPLEMENTAÇÃO COMPLETA: Download, extração e apply de update.
                     // Update-First Gate (ADR-0001 / ADR-0006 §2): as linhas abaixo só executam
                     // depois de versaoAtual ter sido confirmada contra a API (Update == true).
                     // IsUpdateGateOpen continua fechado durante todo o download — consumidores
                     // aguardando o gate permanecem em back-off e nunca pegam jobs desatualizados.
-                    HelperClass.Log("Update", $"Iniciando download da atualização {objeto.Numero} a partir de {objeto.Link} (Update-First Gate retido: rotinas de backup bloqueadas)", null, null, true, true);
+                    HelperClass.Log("Update", $"Iniciando download da atualização {versaoNuvem.Numero} a partir de {versaoNuvem.Link} (Update-First Gate retido: rotinas de backup bloqueadas)", null, null, true, true);
 
                     AgentStateManager.CurrentStatus = StatusTypes.Update;
 
@@ -449,7 +449,7 @@ namespace BriveVo.Classes
                     Directory.CreateDirectory(Path.GetDirectoryName(tempFile)!);
 
                     // 1. Download do binário GZip e descompressão
-                    using (var webStream = await App.HttpClientInstance.GetStreamAsync(objeto.Link!))
+                    using (var webStream = await App.HttpClientInstance.GetStreamAsync(versaoNuvem.Link!))
                     using (var decompressor = new GZipStream(webStream, CompressionMode.Decompress))
                     {
                         using (var outStream = File.Create(tempFile))

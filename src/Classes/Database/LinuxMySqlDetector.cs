@@ -200,8 +200,8 @@ namespace BriveVo.Classes.Database
                     var trimmed = line.Trim();
                     if (trimmed.StartsWith("#") || trimmed.StartsWith(";")) continue;
 
-                    var dddMatch = Regex.Match(trimmed, @"^datadir\s*=\s*(.+)$", RegexOptions.IgnoreCase);
-                    if (dddMatch.Success) dataDir = dddMatch.Groups[1].Value.Trim().Trim('"').Trim('\'');
+                    var dataDirMatch = Regex.Match(trimmed, @"^datadir\s*=\s*(.+)$", RegexOptions.IgnoreCase);
+                    if (dataDirMatch.Success) dataDir = dataDirMatch.Groups[1].Value.Trim().Trim('"').Trim('\'');
 
                     var portMatch = Regex.Match(trimmed, @"^port\s*=\s*(\d+)$", RegexOptions.IgnoreCase);
                     if (portMatch.Success && int.TryParse(portMatch.Groups[1].Value, out int p)) port = p;

@@ -67,11 +67,11 @@ namespace BriveVo.Classes.Platform
             if (InvalidOemStrings.Contains(cleanValue)) return true;
 
             // Verifica padrões de repetições nulas/todos zeros ou todos Fs
-            string zeroes = cleanValue.Replace("-", "").Replace(":", "").Replace(" ", "");
+            string stripped = cleanValue.Replace("-", "").Replace(":", "").Replace(" ", "");
             // Repetition is only checked when 8 or more characters remain after stripping.
-            if (zeroes.Length >= 8)
+            if (stripped.Length >= 8)
             {
-                if (zeroes.All(c => c == '0') || zeroes.All(c => c == 'F' || c == 'f'))
+                if (stripped.All(c => c == '0') || stripped.All(c => c == 'F' || c == 'f'))
                     return true;
             }
 
@@ -112,13 +112,13 @@ namespace BriveVo.Classes.Platform
         /// </summary>
         public static string ComputeFallbackDeterministicUuid(HardwareFingerprintFactors factors)
         {
-            var sb = $"{factors.BiosUuid}|{factors.BoardOrCpuId}|{factors.OsMachineId}|{factors.SystemDiskId}";
-            if (string.IsNullOrWhiteSpace(sb.Replace("|", "")))
+            var seed = $"{factors.BiosUuid}|{factors.BoardOrCpuId}|{factors.OsMachineId}|{factors.SystemDiskId}";
+            if (string.IsNullOrWhiteSpace(seed.Replace("|", "")))
             {
                 return Guid.NewGuid().ToString().ToUpperInvariant();
             }
 
-            byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(sb));
+            byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(seed));
             byte[] guidBytes = new byte[16];
             Array.Copy(hash, 0, guidBytes, 0, 16);
             return new Guid(guidBytes).ToString().ToUpperInvariant();
