@@ -80,7 +80,7 @@ namespace BriveVo.Backup
             LoadLocalBlockCache();
             // Throws if the API call fails; the loaded state is kept but the method does not
             // finish.
-            StateFilePath = await GetStatePutUrL(RotinaId);
+            StateFilePath = await GetStatePutUrl(RotinaId);
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace BriveVo.Backup
         /// <summary>
         /// The response body is returned as the address where the state is stored.
         /// </summary>
-        public static async Task<string> GetStatePutUrL(int rotinaId)
+        public static async Task<string> GetStatePutUrl(int rotinaId)
         {
             var response = await App.HttpClientInstance
                 .GetAsync($"agente/{App.Maquina_UUID}/backupstate/{rotinaId}");

@@ -91,11 +91,11 @@ namespace BriveVo.Classes
                     {
                         try
                         {
-                            var listBackups = new List<(int idrotina, string caminho, int frequenciaBackup, DateTime dtAlteracao)>();
+                            var retryQueue = new List<(int RotinaId, string RotinaNome, int TentativasRestantes, DateTime Proxima)>();
                             // A routine id of zero or below becomes null, which is passed to
                             // ExecutarBackup as the absence of a specific routine.
                             int? targetId = rotinaId > 0 ? rotinaId : null;
-                            await BackupClass.ExecutarBackup(listBackups, default, targetId);
+                            await BackupClass.ExecutarBackup(retryQueue, default, targetId);
                         }
                         catch (Exception ex)
                         {

@@ -61,7 +61,7 @@ namespace BriveVo.Classes
             }
         }
 
-        public static void Log(string metodo, string mensagem, string? boxMessage = null, string? boxTitle = null, bool writeFile = true, bool logAgente = true, LogLevel? nivel = null, Exception? exception = null, bool showsnackBar = false)
+        public static void Log(string metodo, string mensagem, string? boxMessage = null, string? boxTitle = null, bool writeFile = true, bool logAgente = true, LogLevel? nivel = null, Exception? exception = null, bool showSnackBar = false)
         {
             mensagem = LogSanitizer.Sanitize(mensagem);
             string levelStr = (nivel ?? LogLevelExtensions.InferLevel(metodo, mensagem, boxTitle)).ToStandardString();
@@ -118,7 +118,7 @@ namespace BriveVo.Classes
                         Nivel = levelStr
                     };
                     IpcServer.Instance.BroadcastEvent(IpcMessageType.EventLogAppended, dto);
-                    if (showsnackBar)
+                    if (showSnackBar)
                     {
                         IpcServer.Instance.BroadcastEvent(IpcMessageType.EventToastNotification, new ToastNotificationDto { Titulo = metodo, Mensagem = mensagem });
                     }

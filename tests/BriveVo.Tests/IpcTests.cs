@@ -39,7 +39,7 @@ public class IpcTests(StandIn standIn)
                 client.Start();
                 StandIn.WaitUntil(() => client.IsConnected && statuses.Any(s => s.MachineUUID == uuid), 30);
 
-                HelperClass.Log("TesteIpc", "mensagem para a bandeja", showsnackBar: true);
+                HelperClass.Log("TesteIpc", "mensagem para a bandeja", showSnackBar: true);
                 StandIn.WaitUntil(() => logs.Any(l => l.Metodo == "TesteIpc") && toasts.Any(t => t.Titulo == "TesteIpc" && t.Mensagem == "mensagem para a bandeja"), 20);
 
                 client.TriggerBackupAsync(30).Wait();

@@ -267,12 +267,12 @@ namespace BriveVo.Classes.Service
                 // ====================================================================================
                 // GATILHO OBRIGATÓRIO UPDATE-FIRST: ingestão de atualizações bloqueante em startup
                 // ====================================================================================
-                HelperClass.Log("Service", "Executando verificação inicial obrigatória de atualização (Update-First Gate)...", showsnackBar: true);
+                HelperClass.Log("Service", "Executando verificação inicial obrigatória de atualização (Update-First Gate)...", showSnackBar: true);
                 // False means an update is being applied. The loop below is never entered, and the
                 // service idles until it is stopped.
                 if (!await Config.CheckUpdate())
                 {
-                    HelperClass.Log("Service", "Atualização detectada e em aplicação. Busca de jobs de backup permanecerá bloqueada até o reinício do serviço atualizado.", showsnackBar: true);
+                    HelperClass.Log("Service", "Atualização detectada e em aplicação. Busca de jobs de backup permanecerá bloqueada até o reinício do serviço atualizado.", showSnackBar: true);
                     // Mantém o serviço vivo, porém com o gate de backup fechado por IsUpdateGateOpen == false.
                     await Task.Delay(Timeout.Infinite, stoppingToken);
                     return;
@@ -318,7 +318,7 @@ namespace BriveVo.Classes.Service
                                 MachineIdentityStore.ApplyHeadersToHttpClient(App.HttpClientInstance);
                                 
                                 CurrentStatus = StatusTypes.Rodando;
-                                HelperClass.Log("Service", "Cofre de identidade Zero-Trust detectado em disco! Reconectando canais autenticados...", showsnackBar: true);
+                                HelperClass.Log("Service", "Cofre de identidade Zero-Trust detectado em disco! Reconectando canais autenticados...", showSnackBar: true);
 
                                 // The socket is restarted so it reconnects with the credentials
                                 // just loaded.
@@ -423,14 +423,14 @@ namespace BriveVo.Classes.Service
             ipc.OnGetStatusRequested = () => GetStatusDto();
             ipc.OnRemapRequested = async () =>
             {
-                HelperClass.Log("Service", "Ordem de remapeamento recebida via IPC.", showsnackBar: true);
+                HelperClass.Log("Service", "Ordem de remapeamento recebida via IPC.", showSnackBar: true);
                 var mapeamento = new MapeamentoClass();
                 await mapeamento.MapearComputador(false, false);
             };
 
             ipc.OnBackupRequested = async (int rotinaId) =>
             {
-                HelperClass.Log("Service", $"Ordem de execução manual de backup recebida via IPC para rotina {rotinaId}.", showsnackBar: true);
+                HelperClass.Log("Service", $"Ordem de execução manual de backup recebida via IPC para rotina {rotinaId}.", showSnackBar: true);
                 // A throwaway queue, so failures of a manual run are never retried by the main
                 // loop. It is not tied to the service stopping token.
                 var retryQueue = new System.Collections.Generic.List<(int RotinaId, string Nome, int RemainingAttempts, DateTime NextAttemptTime)>();
@@ -440,7 +440,7 @@ namespace BriveVo.Classes.Service
 
             ipc.OnSetEnvironmentRequested = (env) =>
             {
-                HelperClass.Log("Service", $"Alteração de ambiente para {env} recebida via IPC.", showsnackBar: true);
+                HelperClass.Log("Service", $"Alteração de ambiente para {env} recebida via IPC.", showSnackBar: true);
                 EnvironmentConfig.Save(env);
                 // Status returns to Rodando after the environment changes.
                 CurrentStatus = StatusTypes.Rodando;
