@@ -24,7 +24,7 @@ namespace BriveVo.Classes.Database
             
             var instances = new List<DatabaseInstanceInfo>();
             var discoveredDataDirs = new HashSet<string>(StringComparer.Ordinal);
-            var processCandidates = new List<(string Source, string Name, string? Status, string? ConfigPath, string? BinaryPath, string? DataDir)>();
+            var candidates = new List<(string Source, string Name, string? Status, string? ConfigPath, string? BinaryPath, string? DataDir)>();
 
             // 1. Detectar processos em execução no Linux
             try
@@ -62,7 +62,7 @@ namespace BriveVo.Classes.Database
                             // stays, without the binary path.
                             string? binaryPath = null;
                             try { binaryPath = p.MainModule?.FileName; } catch { }
-                            processCandidates.Add(("Process", p.ProcessName, "Running", configPath, binaryPath, dataDir));
+                            candidates.Add(("Process", p.ProcessName, "Running", configPath, binaryPath, dataDir));
                         }
                     }
                     catch { }
@@ -84,7 +84,7 @@ namespace BriveVo.Classes.Database
                     if (statusStr == "active" || statusStr == "inactive")
                     {
                         var finalStatus = statusStr == "active" ? "Running" : "Stopped";
-                        processCandidates.Add(("Systemd", svc, finalStatus, null, null, null));
+                        candidates.Add(("Systemd", svc, finalStatus, null, null, null));
                     }
                 }
                 catch { }
@@ -104,7 +104,7 @@ namespace BriveVo.Classes.Database
             {
                 if (File.Exists(cf))
                 {
-                    processCandidates.Add(("ConfigFile", Path.GetFileName(cf), null, cf, null, null));
+                    candidates.Add(("ConfigFile", Path.GetFileName(cf), null, cf, null, null));
                 }
             }
 
@@ -120,12 +120,12 @@ namespace BriveVo.Classes.Database
             {
                 if (Directory.Exists(dd))
                 {
-                    processCandidates.Add(("DataDir", "MySQL Default DataDir", null, null, null, dd));
+                    candidates.Add(("DataDir", "MySQL Default DataDir", null, null, null, dd));
                 }
             }
 
             // 5. Processar candidatos para deduplicar e extrair detalhes
-            foreach (var candidate in processCandidates)
+            foreach (var candidate in candidates)
             {
                 string? dataDir = candidate.DataDir;
                 int port = 3306;

@@ -49,7 +49,7 @@ namespace BriveVo.Classes.Database
             HashSet<string> seenPath = new(StringComparer.OrdinalIgnoreCase);
 
             // 1. Candidatos via Registro e Serviços (rápido)
-            var candidates = new List<(string type, string name, string status, string binPath, string configArgs)>();
+            var candidates = new List<(string type, string name, string status, string configPath, string imagePath)>();
             try
             {
                 using var servicesKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services");
@@ -83,9 +83,6 @@ namespace BriveVo.Classes.Database
                                     }
                                 }
 
-                                // The config path goes in the binPath slot and the raw ImagePath
-                                // goes in configArgs. Later steps read binPath as the INI and
-                                // configArgs as the executable line.
                                 candidates.Add(("Service", displayName, null, configPath, imagePath));
                             }
                             catch { continue; }
@@ -110,7 +107,7 @@ namespace BriveVo.Classes.Database
                     var svc = services.FirstOrDefault(s => s.ServiceName.Equals(cand.name, StringComparison.OrdinalIgnoreCase) || s.DisplayName.Equals(cand.name, StringComparison.OrdinalIgnoreCase));
                     if (svc != null)
                     {
-                        candidates[i] = (cand.type, cand.name, svc.Status.ToString(), cand.binPath, cand.configArgs);
+                        candidates[i] = (cand.type, cand.name, svc.Status.ToString(), cand.configPath, cand.imagePath);
                     }
                 }
             }
@@ -173,9 +170,9 @@ namespace BriveVo.Classes.Database
             var processedIni = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var cand in candidates)
             {
-                if (string.IsNullOrEmpty(cand.binPath) || !File.Exists(cand.binPath)) continue;
+                if (string.IsNullOrEmpty(cand.configPath) || !File.Exists(cand.configPath)) continue;
 
-                var fullIni = Path.GetFullPath(cand.binPath);
+                var fullIni = Path.GetFullPath(cand.configPath);
                 // Several candidates can point to one INI, such as a service and a scanned folder.
                 // Only the first one is processed, so the first candidate's name wins.
                 if (!processedIni.Add(fullIni)) continue;
@@ -192,7 +189,7 @@ namespace BriveVo.Classes.Database
                     if (!seenPath.Add(normalizedDataDir)) continue;
 
                     var port = ExtractPort(content);
-                    var version = ExtractVersion(content, cand.configArgs);
+                    var version = ExtractVersion(content, cand.imagePath);
 
                     var databases = ScanDatabases(normalizedDataDir, out var totalSize);
                     var controlFiles = GetControlFiles(normalizedDataDir);
