@@ -177,7 +177,7 @@ namespace BriveVo.Classes.Platform
                 try
                 {
                     using var searcher = new System.Management.ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct");
-                    foreach (System.Management.ManagementObject obj in searcher.Get().Cast<System.Management.ManagementObject>())
+                    foreach (System.Management.ManagementObject obj in searcher.Get())
                     {
                         var val = obj["UUID"]?.ToString()?.Trim();
                         if (!IsGenericOemValue(val))
@@ -193,7 +193,7 @@ namespace BriveVo.Classes.Platform
                 try
                 {
                     using var searcher = new System.Management.ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard");
-                    foreach (System.Management.ManagementObject obj in searcher.Get().Cast<System.Management.ManagementObject>())
+                    foreach (System.Management.ManagementObject obj in searcher.Get())
                     {
                         var val = obj["SerialNumber"]?.ToString()?.Trim();
                         if (!IsGenericOemValue(val))
@@ -209,7 +209,7 @@ namespace BriveVo.Classes.Platform
                 try
                 {
                     using var searcher = new System.Management.ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor");
-                    foreach (System.Management.ManagementObject obj in searcher.Get().Cast<System.Management.ManagementObject>())
+                    foreach (System.Management.ManagementObject obj in searcher.Get())
                     {
                         var val = obj["ProcessorId"]?.ToString()?.Trim();
                         if (!IsGenericOemValue(val))
@@ -236,7 +236,7 @@ namespace BriveVo.Classes.Platform
                 {
                     // Only disk index 0 is considered.
                     using var searcher = new System.Management.ManagementObjectSearcher("SELECT SerialNumber, Index FROM Win32_DiskDrive WHERE Index = 0");
-                    foreach (System.Management.ManagementObject obj in searcher.Get().Cast<System.Management.ManagementObject>())
+                    foreach (System.Management.ManagementObject obj in searcher.Get())
                     {
                         var val = obj["SerialNumber"]?.ToString()?.Trim();
                         if (!IsGenericOemValue(val))

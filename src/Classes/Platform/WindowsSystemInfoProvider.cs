@@ -20,7 +20,7 @@ namespace BriveVo.Classes.Platform
             try
             {
                 using var searcher = new System.Management.ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct");
-                foreach (System.Management.ManagementObject obj in searcher.Get().Cast<System.Management.ManagementObject>())
+                foreach (System.Management.ManagementObject obj in searcher.Get())
                 {
                     if (obj["UUID"] != null)
                     {
