@@ -241,7 +241,7 @@ namespace BriveVo.Classes
                         {
                             foreach (var rotina in infoRotinas.RotinasLink)
                             {
-                                // rigor arquitetado: cancelamento cooperativo entre rotinas
+                                // Cancelamento cooperativo entre rotinas
                                 if (token.IsCancellationRequested)
                                 {
                                     HelperClass.Log("Backup", $"Ciclo de backup interrompido antes da rotina {rotina.RotinaNome} por encerramento de serviço.");

@@ -149,7 +149,7 @@ namespace BriveVo.Classes
         /// conhecidos) antes de operações críticas como auto-update — evita deixar
         /// updaters órfãos rodando por horas e bloqueando deploys subsequentes.
         /// <para>
-        /// Novo (F1): quando <paramref name="targetExecutablePath"/> é informado,
+        /// Quando <paramref name="targetExecutablePath"/> é informado,
         /// também mata processos cujo executável em execução seja idêntico a esse
         /// caminho — cobre binários portáteis/de desenvolvimento cujo nome de
         /// processo não está em nenhuma das listas conhecidas, evitando que o
@@ -434,7 +434,7 @@ namespace BriveVo.Classes
 
                 if (versaoNuvem.Update)
                 {
-                    // IMPLEMENTAÇÃO COMPLETA: Download, extração e apply de update.
+                    // Download, extração e apply de update.
                     // Update-First Gate (ADR-0001 / ADR-0006 §2): as linhas abaixo só executam
                     // depois de versaoAtual ter sido confirmada contra a API (Update == true).
                     // IsUpdateGateOpen continua fechado durante todo o download — consumidores
